@@ -1,0 +1,91 @@
+using BEAM.DFU.Helpers;
+using BEAM.FactoryTest.Models;
+using System;
+using System.Threading;
+
+namespace BEAM.FactoryTest
+{
+    public class FactoryTestRunner
+    {
+        private Thread _thread;
+        private TestModel _testInProgress;
+        private SerialPort _serialPort;
+        private int _portNumber;
+
+        public event TestProgressEventHandler OnTestProgress;
+
+        public void RunTest(TestModel test, SerialPort serialPort, int portNumber)
+        {
+            _serialPort = serialPort;
+            _portNumber = portNumber;
+            // The handler is added on every call and removed only by StopTest, so running a test
+            // twice without stopping delivers each message twice.
+            _serialPort.OnDataReceived += _serialPort_OnDataReceived;
+            _testInProgress = test;
+            _thread = new Thread(() => DoTestRun(""));
+            _thread.Name = "Thread " + test.Name;
+            _thread.Start();
+        }
+
+        private void _serialPort_OnDataReceived(object sender, DataReceivedArgs e)
+        {
+            string data = e.Data as string;
+            int intData;
+            bool result = Int32.TryParse(data, out intData);
+
+            // Only text without line breaks, prompts or a bare number is passed on; a whole-number
+            // echo such as "3" is dropped.
+            if (!data.Contains("\r\n") && !data.Contains(">") && !result)
+            {
+                // Runs on the serial port's receive thread, so handlers must marshal to the UI
+                // themselves.
+                if (OnTestProgress != null) OnTestProgress(this, new TestProgressEventArgs(_testInProgress, data, false));
+            }
+        }
+
+        public void StopTest()
+        {
+            if (OnTestProgress != null)
+            {
+                OnTestProgress(this, new TestProgressEventArgs(_testInProgress, "\r\rTest stopped", false));
+            }
+
+            if (_serialPort != null)
+            {
+                _serialPort.OnDataReceived -= _serialPort_OnDataReceived;
+                // A lone carriage return is sent after unsubscribing, so the device's reply is not
+                // reported.
+                SendData("\r");
+            }
+        }
+
+        /// <summary>
+        /// The argument is ignored; the port comes from RunTest.
+        /// </summary>
+        public void DoTestRun(string serialPortName)
+        {
+            if (OnTestProgress != null)
+            {
+                OnTestProgress(this, new TestProgressEventArgs(_testInProgress, "\nTest started", false));
+            }
+            // Test with Index 3 sends "3\r".
+            SendData(_testInProgress.Index.ToString() + "\r");
+        }
+
+        private void SendData(String input)
+        {
+            _serialPort.DataResponseInterval(100);
+            if (!_serialPort.IsSerialPortOpen())
+            {
+                _serialPort.OpenSerialPort(_portNumber);
+            }
+            else if (_serialPort.portNumber != _portNumber)
+            {
+                _serialPort.CloseSerialPort();
+                _serialPort.OpenSerialPort(_portNumber);
+            }
+
+            _serialPort.WriteToSerialPort(input, false);
+        }
+    }
+}
