@@ -310,6 +310,19 @@ namespace BEAM
         private void btnEnterDFU_Click(object sender, RoutedEventArgs e)
         {
             _serialPorts.Clear();
+            // The managers release their ports first, so each console can be opened here; its
+            // menu comes back to port_DataReceived, which selects the DFU entry.
+            foreach (var dev in this.deviceManager)
+            {
+                dev.Disconnect();
+            }
+            for (int i = 0; i < ConnectedDevices.Count; i++)
+            {
+                if (ConnectedDevices[i].DeviceState == DeviceState.COM && InitSerialPort(i))
+                {
+                    SendData("\r", _serialPorts.Count - 1);
+                }
+            }
         }
 
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
@@ -394,7 +407,7 @@ namespace BEAM
         private ObservableCollection<LoadedImageModel> loadedImagesList;
         private ObservableCollection<LoadedImageModel> openedImagesList;
         private List<TestModel> tempTestsList = new List<TestModel>();
-        private EnterMACAddressPage enterMACAddressPage = new EnterMACAddressPage();
+        private DisplayDeviceDataPage enterMACAddressPage = new DisplayDeviceDataPage();
         private StartStopTestPage startStopDeviceTestPage = new StartStopTestPage();
         private ContentPreloadingManager transferManager = new ContentPreloadingManager();
         public delegate void AddListItem(string myString);
@@ -569,9 +582,11 @@ namespace BEAM
             if (showDialog == true)
             {
                 LoadedImagesList.Clear();
+                OpenedImagesList.Clear();
                 foreach (var observableImages in CFGFileManager.OpenCFGFile(openFile.FileName))
                 {
                     LoadedImagesList.Add(observableImages);
+                    OpenedImagesList.Add(observableImages);
                 }
                 countOfImagesTextBox.Text = LoadedImagesList.Count.ToString();
                 slideShowIDTbx.Text = CFGFileManager.ReadSlideShowIDFromFile();
@@ -614,18 +629,18 @@ namespace BEAM
                 // Page events from the previously shown test are detached first so that two tests
                 // never report to the same list.
                 startStopDeviceTestPage.UnsunscribeFactoryTestRunner();//unsunscribe page events
+                enterMACAddressPage.UnsunscribeFactoryTestRunner();
                 if (testPagesFrame.Visibility == Visibility.Collapsed)
                 {
                     testPagesFrame.Visibility = Visibility.Visible;
                 }
 
-                var portName = GetDeviceName(ConnectedDevices[devicesListBox.SelectedIndex].Name);
                 TestModel chosenTest = DeviceTestsList.Where(x => x.Index == testIndex).First();
-                // MAC address tests need their own input page, which is given only the port name,
-                // not the DeviceManager's open port.
+                // MAC address tests have their own page, which shows the device's answer and runs
+                // the test on the DeviceManager's open port as soon as it is given.
                 if (chosenTest.Name.Contains("MAC Address"))
                 {
-                    enterMACAddressPage.SetModelAndPortName(chosenTest, portName);
+                    enterMACAddressPage.SetModelAndPortName(chosenTest, this.deviceManager[devicesListBox.SelectedIndex].SerialPort, deviceManager[devicesListBox.SelectedIndex].CurrentDevice.PortNumber);
                     this.testPagesFrame.NavigationService.Navigate(enterMACAddressPage);
                 }
                 else

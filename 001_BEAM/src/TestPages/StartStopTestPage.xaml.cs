@@ -148,13 +148,13 @@ namespace BEAM.TestPages
 			stopTest();
 			// testResultEvent needs a subscriber before Pass or Fail is clicked; with none, this
 			// call throws NullReferenceException.
-			testResultEvent(TestResultEnum.PASSED, testModel.Index);			
+			testResultEvent(TestResultEnum.Pass, testModel.Index);			
 		}
 
 		private void failTestButtonClick(object sender, RoutedEventArgs e)
 		{
 			stopTest();
-			testResultEvent(TestResultEnum.FAILED, testModel.Index);			
+			testResultEvent(TestResultEnum.Fail, testModel.Index);			
 		}
 
 		private void activateButtonState()
