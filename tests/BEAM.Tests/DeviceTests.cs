@@ -175,7 +175,7 @@ namespace BEAM.Tests
         }
 
         [Fact]
-        public void ImageTransferCompletesAndAMissingFileFails()
+        public void ImageTransferCompletesAndAMissingFileOrARefusalFails()
         {
             ReadDevice();
             var random = new Random(1);
@@ -199,6 +199,11 @@ namespace BEAM.Tests
             events = Transfer(images);
             Assert.True(events.Single().Failed);
             Assert.Contains("image1", events.Single().Message);
+
+            // The device refuses a start with no images.
+            events = Transfer(new List<LoadedImageModel>());
+            Assert.True(events.Single().Failed);
+            Assert.Contains("start of transfer", events.Single().Message);
         }
 
         private static List<TestProgressEventArgs> Transfer(List<LoadedImageModel> images)
