@@ -4,6 +4,10 @@
  * brightness, the tests, erase, DFU) and the receiving side of the image transfer protocol, as
  * shared/DEVICE.md describes. It exports only the functions SerialPort.cs calls. One write is one
  * input, answered at once into a queue of packets that ReadPort hands over one at a time.
+ * Two replies follow the project's code where the page is open or would loop: after an invalid
+ * MAC the menu is printed again (the packet that detaches DeviceManager's idle handler), and
+ * 222 restarts the device without keeping that brightness (a read echoes the brightness back,
+ * so a kept 222 would restart the device on every read after a bond clear).
  * The test build compiles it with gcc under the name VirtualCOMwin32_rev_1_7.dll.
  */
 #include <ctype.h>
@@ -277,8 +281,7 @@ static void console_input(const char *text)
             reply("%s", menu);
         else if (is_number(text) && strlen(text) <= 3 && atoi(text) <= 255) {
             reply("Brightness set to %d\r\n", atoi(text));
-            /* 222 deletes the bonds and restarts the device with its brightness unchanged, so
-               the brightness that a read echoes back never restarts it */
+            /* 222 deletes the bonds and restarts the device; the brightness stays as it was */
             if (atoi(text) == 222) {
                 reply("Bonds deleted, restarting\r\n");
                 state = LOGGED_OUT;

@@ -17,7 +17,6 @@ namespace BEAM.Managers
     /// </summary>
     public class ContentPreloadingManager
     {
-        private Thread _thread;
         private SerialPort _serialPort;
         private int _portNumber;
         private string _answer;
@@ -32,9 +31,9 @@ namespace BEAM.Managers
         {
             _serialPort = serialPort;
             _portNumber = portNumber;
-            _thread = new Thread(() => DoTransfer(images, contentType, slideShowID, interval));
-            _thread.Name = "Thread image transfer";
-            _thread.Start();
+            Thread thread = new Thread(() => DoTransfer(images, contentType, slideShowID, interval));
+            thread.Name = "Thread image transfer";
+            thread.Start();
         }
 
         private void DoTransfer(List<LoadedImageModel> images, byte contentType, ulong slideShowID, int interval)
