@@ -90,7 +90,11 @@ namespace BEAM.Managers
             }
             finally
             {
-                _serialPort.OnDataReceived -= _serialPort_OnDataReceived;
+                // The manager's port getter gives null when the port could not be opened.
+                if (_serialPort != null)
+                {
+                    _serialPort.OnDataReceived -= _serialPort_OnDataReceived;
+                }
             }
         }
 
