@@ -68,13 +68,15 @@ namespace BEAM.Managers
                     byte[] file = files[i];
                     for (int offset = 0; offset < file.Length; offset += SegmentDataSize)
                     {
-                        byte[] segment = file.Skip(offset).Take(SegmentDataSize).ToArray();
+                        byte[] segment = new byte[Math.Min(SegmentDataSize, file.Length - offset)];
+                        Array.Copy(file, offset, segment, 0, segment.Length);
                         SendFrame(StartSegmentCommand, new byte[] { (byte)segment.Length }.Concat(segment).Concat(new byte[] { endSegmentCommand }).ToArray(),
                             $"segment of image {images[i].Name}");
                         sent += segment.Length;
-                        if (sent * 100 / total != percentage)
+                        int sentPercentage = (int)(sent * 100 / total);
+                        if (sentPercentage != percentage)
                         {
-                            percentage = (int)(sent * 100 / total);
+                            percentage = sentPercentage;
                             ReportProgress(percentage, $"Sending {images[i].Name}", false);
                         }
                     }
