@@ -16,13 +16,16 @@ namespace BEAM.FactoryTest
 
         public void RunTest(TestModel test, SerialPort serialPort, int portNumber)
         {
+            // A run that was not stopped is detached first, so each message is delivered once.
+            if (_serialPort != null)
+            {
+                _serialPort.OnDataReceived -= _serialPort_OnDataReceived;
+            }
             _serialPort = serialPort;
             _portNumber = portNumber;
-            // The handler is added on every call and removed only by StopTest, so running a test
-            // twice without stopping delivers each message twice.
             _serialPort.OnDataReceived += _serialPort_OnDataReceived;
             _testInProgress = test;
-            _thread = new Thread(() => DoTestRun(""));
+            _thread = new Thread(() => DoTestRun(test));
             _thread.Name = "Thread " + test.Name;
             _thread.Start();
         }
@@ -60,16 +63,16 @@ namespace BEAM.FactoryTest
         }
 
         /// <summary>
-        /// The argument is ignored; the port comes from RunTest.
+        /// Runs the given test, which a later RunTest does not change; the port comes from RunTest.
         /// </summary>
-        public void DoTestRun(string serialPortName)
+        public void DoTestRun(TestModel test)
         {
             if (OnTestProgress != null)
             {
-                OnTestProgress(this, new TestProgressEventArgs(_testInProgress, "\nTest started", false));
+                OnTestProgress(this, new TestProgressEventArgs(test, "\nTest started", false));
             }
             // Test with Index 3 sends "3\r".
-            SendData(_testInProgress.Index.ToString() + "\r");
+            SendData(test.Index.ToString() + "\r");
         }
 
         private void SendData(String input)

@@ -162,6 +162,32 @@ namespace BEAM.Tests
             Assert.Equal("Button 1 NOT PRESSED\r", RunFactoryTest(5, "Button 1 Test")[1]);
         }
 
+        [Fact]
+        public void FactoryTestsStartedAgainWithoutStopReportEachLineOnceUnderTheirOwnTest()
+        {
+            ReadDevice();
+            var runner = new FactoryTestRunner();
+            var messages = new List<TestProgressEventArgs>();
+            runner.OnTestProgress += (s, e) => { lock (messages) messages.Add(e); };
+            var led = new TestModel { Name = "LED Test", Index = 4 };
+            var button = new TestModel { Name = "Button 1 Test", Index = 5 };
+            // Each run's thread may start before or after the next run; repeated, both orders come.
+            for (int i = 0; i < 20; i++)
+            {
+                runner.RunTest(led, SerialPort.Instance, PortNumber);
+                runner.RunTest(button, SerialPort.Instance, PortNumber);
+            }
+            Func<Func<TestProgressEventArgs, bool>, int> count = match => { lock (messages) return messages.Count(match); };
+            Func<TestModel, int> started = test => count(e => e.Message == "\nTest started" && e.Test == test);
+            Assert.True(SpinWait.SpinUntil(() => started(led) + started(button) == 40 && count(e => e.Message.EndsWith("\r")) > 0, 5000), "the tests did not answer");
+            Thread.Sleep(300);
+            runner.StopTest();
+
+            Assert.Equal((20, 20), (started(led), started(button)));
+            // The device runs the first index it gets and ignores the others.
+            Assert.Equal(1, count(e => e.Message.EndsWith("\r")));
+        }
+
         private static List<string> RunFactoryTest(int index, string name)
         {
             var runner = new FactoryTestRunner();
