@@ -131,11 +131,11 @@ namespace BEAM
 
                 if (e.Message == "enter_DFU")
                 {
-                    // DFU-mode devices sit at the front of ConnectedDevices but have no
-                    // DeviceManager, so the DFU count is subtracted to map a list index onto
-                    // deviceManager. Example: with 2 DFU devices, list index 3 maps to
+                    // DFU-mode devices in ConnectedDevices have no DeviceManager, so the DFU
+                    // devices listed before it are subtracted to map a list index onto
+                    // deviceManager. Example: with 2 DFU devices before it, list index 3 maps to
                     // deviceManager[1].
-                    deviceManager[e.Index - NumberOfDeviceinDFUMode()].EnterDFUMode();
+                    deviceManager[e.Index - NumberOfDeviceinDFUMode(e.Index)].EnterDFUMode();
                 }
                 else
                 {                    
@@ -181,8 +181,9 @@ namespace BEAM
                     ulong newIndex = 0;
 
                     // Updates run one device at a time: each finished device starts the next one
-                    // in the list, and only the next one gets the progress handler.
-                    if (firmwareUpdates.Count > 1)
+                    // in the list on its separator message, and only the next one gets the
+                    // progress handler.
+                    if (firmwareUpdates.Count > 1 && e.Message == "____________________")
                     {
 
                         newIndex = (ulong)e.Index + 1;
@@ -208,7 +209,7 @@ namespace BEAM
                         newIndex = e.Index + 1;
                         if (newIndex < firmwareUpdates.Count)
                         {
-                            if (MessageBox.Show(e.Message, "Firmware update failed. /r/n Do you want to continue?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                            if (MessageBox.Show(e.Message + "\r\nDo you want to continue?", "Firmware update failed.", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                             {
                                 firmwareUpdates[newIndex].OnFirmwareUpdateProgress += FirmwareUpdateProgressHandler;
                                 DoingDFUUpdates = true;
@@ -282,11 +283,15 @@ namespace BEAM
 
             if (ConnectedDevices.Count != 0)
             {
-                // With no file chosen yet, the file dialog opens first; if it is cancelled, the
-                // update still starts with an empty file name.
+                // With no file chosen yet, the file dialog opens first; if it is cancelled,
+                // nothing starts.
                 if (string.IsNullOrEmpty(dlg.FileName))
                 {
                     btnDFUImage_Click(sender, e);                  
+                    if (string.IsNullOrEmpty(dlg.FileName))
+                    {
+                        return;
+                    }
                     firmwareUpdates[0].OnFirmwareUpdateProgress += FirmwareUpdateProgressHandler;
                     DoingDFUUpdates = true;
                     firmwareUpdates[0].UpdateFirmware(dlg.FileName, false, 0);
@@ -559,13 +564,15 @@ namespace BEAM
 
             if (showDialog == true)
             {
-                var img = new System.Drawing.Bitmap(openFile.FileName);
-                // Only 400x400 images are accepted. The bitmap is not disposed, so the file stays
-                // open until the object is finalized.
-                if (img.Width != 400 || img.Height != 400)
+                // Only 400x400 images are accepted. The bitmap is disposed so the file is not
+                // kept open.
+                using (var img = new System.Drawing.Bitmap(openFile.FileName))
                 {
-                    MessageBox.Show("Image size must be 400x400");
-                    return;
+                    if (img.Width != 400 || img.Height != 400)
+                    {
+                        MessageBox.Show("Image size must be 400x400");
+                        return;
+                    }
                 }
                 LoadedImagesList[index].Name = Path.GetFileName(openFile.FileName);
                 LoadedImagesList[index].Path = openFile.FileName;
@@ -640,15 +647,12 @@ namespace BEAM
                 // the test on the DeviceManager's open port as soon as it is given.
                 if (chosenTest.Name.Contains("MAC Address"))
                 {
-                    enterMACAddressPage.SetModelAndPortName(chosenTest, this.deviceManager[devicesListBox.SelectedIndex].SerialPort, deviceManager[devicesListBox.SelectedIndex].CurrentDevice.PortNumber);
+                    enterMACAddressPage.SetModelAndPortName(chosenTest, this.deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SerialPort, deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].CurrentDevice.PortNumber);
                     this.testPagesFrame.NavigationService.Navigate(enterMACAddressPage);
                 }
                 else
                 {
-                    // These index deviceManager by list index without subtracting DFU devices; DFU
-                    // devices disable this tab, but any DFU entry above a COM device still shifts
-                    // the index.
-                    startStopDeviceTestPage.SetModelAndPort(chosenTest, this.deviceManager[devicesListBox.SelectedIndex].SerialPort, deviceManager[devicesListBox.SelectedIndex].CurrentDevice.PortNumber);
+                    startStopDeviceTestPage.SetModelAndPort(chosenTest, this.deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SerialPort, deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].CurrentDevice.PortNumber);
                     this.testPagesFrame.NavigationService.Navigate(startStopDeviceTestPage);
                 }
             }
@@ -874,8 +878,8 @@ namespace BEAM
                         this.transferManager.OnTransferProgress += TransferManager_OnTransferProgress;
                         this.transferManager.TransferImage(
                             LoadedImagesList.ToList(),
-                            deviceManager[devicesListBox.SelectedIndex].SerialPort,
-                            deviceManager[devicesListBox.SelectedIndex].CurrentDevice.PortNumber,
+                            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SerialPort,
+                            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].CurrentDevice.PortNumber,
                             GetTypeOfContentLoading(),
                             Convert.ToUInt64(zone),
                             uploadInterval.ItemValue
@@ -1033,8 +1037,7 @@ namespace BEAM
                     string resultFileContent = string.Empty;
                     dialog.Filter = "TXT Files (*.txt)|*.txt";
                     DateTime date = DateTime.Now;
-                    // Throws if no device is selected or MAC is null; the empty catch below then
-                    // swallows it without any message.
+                    // Throws if no device is selected or MAC is null; the catch below shows why.
                     dialog.FileName = "BEAM_" + ConnectedDevices[devicesListBox.SelectedIndex].MAC.Replace(":", "_") + date.ToString("_MM_dd_yyyy");
                     // Show save file dialog box
                     bool? result = dialog.ShowDialog();
@@ -1046,7 +1049,7 @@ namespace BEAM
                         {
                             // Leading non-letter characters, such as the menu number, are stripped
                             // from the test name. A name with no letters gives -1, Remove throws,
-                            // and the catch hides it.
+                            // and the catch shows it.
                             int index = t.Name.ToList<char>().FindIndex(c => char.IsLetter(c));
                             resultFileContent += t.Name.Remove(0, index) + ": " + t.TestResult + Environment.NewLine;
                         }
@@ -1074,8 +1077,9 @@ namespace BEAM
                     MessageBox.Show("No available tests to save");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -1142,8 +1146,8 @@ namespace BEAM
                             if (eleteImage == 127)
                             {
                                 outputMessage += @"" + "\rErase completed\n";
-                                deviceManager[devicesListBox.SelectedIndex].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
-                                deviceManager[devicesListBox.SelectedIndex].Disconnect();
+                                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
+                                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                                 DisableEnableButtonsOnCreateCfgFileTab(true);
                                 pbDeleteImage.Value = 0;
                             }
@@ -1163,8 +1167,8 @@ namespace BEAM
                             if (eraseImage == 127)
                             {
                                 outputMessage += @"" + "\rErase completed";
-                                deviceManager[devicesListBox.SelectedIndex].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
-                                deviceManager[devicesListBox.SelectedIndex].Disconnect();
+                                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
+                                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                                 DisableEnableButtonsOnCreateCfgFileTab(true);
                                 pbDeleteImage.Value = 0;
                             }
@@ -1197,8 +1201,8 @@ namespace BEAM
                 // A new timer is made on every delete; the Elapsed handler stops only that
                 // instance.
                 SetDeleteImagesResponseTimer();
-                deviceManager[devicesListBox.SelectedIndex].DeleteStatusUpdateHandler += OnDeleteStatusUpdateHandler;
-                deviceManager[devicesListBox.SelectedIndex].DeleteImages();
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler += OnDeleteStatusUpdateHandler;
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteImages();
             }
             else
             {
@@ -1213,9 +1217,9 @@ namespace BEAM
         {
             if (devicesListBox.SelectedIndex != -1 && deviceManager.Count > 0 && ConnectedDevices[devicesListBox.SelectedIndex].DeviceState == DeviceState.COM)
             {
-                // Here the DFU count is subtracted to map the list index onto deviceManager,
-                // unlike most other handlers in this class.
-                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode()].Disconnect();
+                // The DFU devices listed before it are subtracted to map the list index onto
+                // deviceManager.
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
             }
         }
 
@@ -1236,8 +1240,8 @@ namespace BEAM
                 // whole-number slider value.
                 int value = Convert.ToInt32(lblBrightnessValue.Content);
                 ConnectedDevices[devicesListBox.SelectedIndex].Brightness = value;
-                deviceManager[devicesListBox.SelectedIndex].OnBrightnessUpdate += OnBrightnessUpdate;
-                deviceManager[devicesListBox.SelectedIndex].SetBrightness(value);
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnBrightnessUpdate += OnBrightnessUpdate;
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SetBrightness(value);
             }
             else
             {
@@ -1259,7 +1263,7 @@ namespace BEAM
             DisableEnableButtonsOnDeviceInfoTab(true);
             if (devicesListBox.SelectedIndex >= 0)
             {
-                deviceManager[devicesListBox.SelectedIndex].OnBrightnessUpdate -= OnBrightnessUpdate;
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnBrightnessUpdate -= OnBrightnessUpdate;
             }
         }
 
@@ -1292,8 +1296,8 @@ namespace BEAM
                     macValue = txtBxMACValue.Text.Insert(2, ":");
                     macValue = macValue.Insert(5, ":");
                     DisableEnableButtonsOnDeviceInfoTab(false);
-                    deviceManager[devicesListBox.SelectedIndex].OnMACUpdate += OnMACUpdate;
-                    deviceManager[devicesListBox.SelectedIndex].SetMAC(macValue);
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnMACUpdate += OnMACUpdate;
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SetMAC(macValue);
                 }
             }
             else
@@ -1339,7 +1343,7 @@ namespace BEAM
             }
             DisableEnableButtonsOnDeviceInfoTab(true);
             txtBxMACValue.Text = "9";
-            deviceManager[devicesListBox.SelectedIndex].OnMACUpdate -= OnMACUpdate;
+            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnMACUpdate -= OnMACUpdate;
         }
 
         private void btnSetDSN_Click(object sender, RoutedEventArgs e)
@@ -1355,8 +1359,8 @@ namespace BEAM
                 else
                 {
                     DisableEnableButtonsOnDeviceInfoTab(false);
-                    deviceManager[devicesListBox.SelectedIndex].OnDSNUpdate += OnDSNUpdate;
-                    deviceManager[devicesListBox.SelectedIndex].SetDSN(txtBxEnterDSNValue.Text);
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnDSNUpdate += OnDSNUpdate;
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SetDSN(txtBxEnterDSNValue.Text);
                 }
             }
             else
@@ -1388,7 +1392,7 @@ namespace BEAM
             }
             DisableEnableButtonsOnDeviceInfoTab(true);
             txtBxEnterDSNValue.Text = string.Empty;
-            deviceManager[devicesListBox.SelectedIndex].OnDSNUpdate -= OnDSNUpdate;
+            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnDSNUpdate -= OnDSNUpdate;
         }
 
         private void btnSetPSN_Click(object sender, RoutedEventArgs e)
@@ -1402,8 +1406,8 @@ namespace BEAM
                 else
                 {
                     DisableEnableButtonsOnDeviceInfoTab(false);
-                    deviceManager[devicesListBox.SelectedIndex].OnPSNUpdate += OnPSNUpdate;
-                    deviceManager[devicesListBox.SelectedIndex].SetPSN(txtBxEnterPSNValue.Text);
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnPSNUpdate += OnPSNUpdate;
+                    deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SetPSN(txtBxEnterPSNValue.Text);
                 }
             }
             else
@@ -1435,7 +1439,7 @@ namespace BEAM
             }
             DisableEnableButtonsOnDeviceInfoTab(true);
             txtBxEnterPSNValue.Text = string.Empty;
-            deviceManager[devicesListBox.SelectedIndex].OnPSNUpdate -= OnPSNUpdate;
+            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnPSNUpdate -= OnPSNUpdate;
         }
 
         private void btnDeleteBonds_Click(object sender, RoutedEventArgs e)
@@ -1468,7 +1472,7 @@ namespace BEAM
             }
             processingBorder.Visibility = Visibility.Collapsed;
             processingLbl.Content = "Connecting...";
-            deviceManager[devicesListBox.SelectedIndex].OnClearDeviceUpdate -= OnClearDeviceUpdate;
+            deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].OnClearDeviceUpdate -= OnClearDeviceUpdate;
         }
 
         private void DisableEnableButtonsOnCreateCfgFileTab(bool value)
@@ -1647,20 +1651,20 @@ namespace BEAM
             {
                 for (int i = 0; i < ConnectedDevices.Count(); i++)
                 {
-                    // A DFU device that is no longer enumerated is removed. COM entries never
-                    // match DFU names either, so they are also removed and reported here.
+                    // A DFU device that is no longer enumerated is removed; COM entries are left
+                    // to DeviceRemovedEvent.
                     string deviceName = dfuDevicesList.Where(a => a == ConnectedDevices[i].Name).FirstOrDefault();
-                    if (deviceName == null)
+                    if (deviceName == null && ConnectedDevices[i].DeviceState == DeviceState.DFU)
                     {
                         // Invoke is synchronous, so i is still valid inside the lambda. The
-                        // removal shifts later items down, and the next one is then skipped by
-                        // i++.
+                        // removal shifts later items down, so i steps back to check the next one.
                         System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                         {
                             string removedName = ConnectedDevices[i].Name;
                             RemoveDFUDevicesFromList(ConnectedDevices[i]);
                             System.Windows.MessageBox.Show(this, removedName + " disconnected", "Device disconnected");
                         }));
+                        i--;
                     }
                 }
             }
@@ -1723,6 +1727,8 @@ namespace BEAM
                                     deviceManag.Disconnect();
                                     deviceManager.Remove(deviceManag);
                                 }));
+                                // The removal shifts the next device into this place.
+                                i--;
                             }
                         }
                     }
@@ -1748,6 +1754,7 @@ namespace BEAM
                             if (comPort == null)
                             {
                                 DevicesThatDontRespond.Remove(DevicesThatDontRespond[i]);
+                                i--;
                             }
                         }
                     }
@@ -1793,32 +1800,39 @@ namespace BEAM
                 // handling behind it.
                 CloseMessageBox();
                 var portsList = ConnectedDevicesList();
-                AddDFUDevicesToList();
+                // The device list belongs to the UI thread, so DFU devices are looked up and
+                // added there.
+                System.Windows.Application.Current.Dispatcher.Invoke(new Action(AddDFUDevicesToList));
 
                 foreach (var comPortName in portsList)
                 {
-                    DeviceModel deviceModel = ConnectedDevices.Where(a => a.PortName == comPortName).FirstOrDefault();
-                    DeviceModel deviceModel1 = DevicesThatDontRespond.Where(a => a.PortName == comPortName).FirstOrDefault();
-                    // Only ports that are neither tracked nor blacklisted as unresponsive get a
-                    // new manager.
-                    if (deviceModel == null && deviceModel1 == null)
-                    {
-                        var name = "BEAM (" + comPortName + ")";
+                    var name = "BEAM (" + comPortName + ")";
 
-                        var tmpModel = new DeviceModel
+                    var tmpModel = new DeviceModel
+                    {
+                        Name = name,
+                        PortName = comPortName,
+                        PortNumber = Convert.ToInt16(comPortName.Remove(0, 3)),
+                        DeviceState = DeviceState.COM
+                    };
+                    DeviceManager deviceMng = null;
+                    // The lists belong to the UI thread: the port is looked up there and the
+                    // device and its manager are added in the same step, so a rescan or another
+                    // insert can't come in between.
+                    System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                    {
+                        DeviceModel deviceModel = ConnectedDevices.Where(a => a.PortName == comPortName).FirstOrDefault();
+                        DeviceModel deviceModel1 = DevicesThatDontRespond.Where(a => a.PortName == comPortName).FirstOrDefault();
+                        // Only ports that are neither tracked nor blacklisted as unresponsive get a
+                        // new manager.
+                        if (deviceModel == null && deviceModel1 == null)
                         {
-                            Name = name,
-                            PortName = comPortName,
-                            PortNumber = Convert.ToInt16(comPortName.Remove(0, 3)),
-                            DeviceState = DeviceState.COM
-                        };
-                        currentDevice = tmpModel;
-                        DeviceManager deviceMng = new DeviceManager();
-                        deviceMng.OnDeviceStatusUpdate += DeviceManager_OnDeviceStatusUpdate;
-                        deviceMng.LoadDataComplete += DevMan_LoadDataComplete;
-                        System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
-                        {
+                            currentDevice = tmpModel;
+                            deviceMng = new DeviceManager { CurrentDevice = tmpModel };
+                            deviceMng.OnDeviceStatusUpdate += DeviceManager_OnDeviceStatusUpdate;
+                            deviceMng.LoadDataComplete += DevMan_LoadDataComplete;
                             ConnectedDevices.Add(tmpModel);
+                            deviceManager.Add(deviceMng);
                             AddTab(tmpModel.PortName);
 
                             if (!processingBorder.IsVisible)
@@ -1832,12 +1846,14 @@ namespace BEAM
                             {
                                 devicesListBox.SelectedIndex = 0;
                             }
-                        }));
+                        }
+                    }));
+                    if (deviceMng != null)
+                    {
                         // Runs on the WMI thread, so the wait lets the new COM port settle before
                         // it is opened without freezing the UI.
                         System.Threading.Thread.Sleep(6000);
                         deviceMng.UpdateDeviceInfo(tmpModel);
-                        deviceManager.Add(deviceMng);
                     }
                 }
             }
@@ -1847,9 +1863,9 @@ namespace BEAM
         {
             List<string> portNameList = new List<string>();
 
-            ManagementObjectSearcher Sercher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM WIN32_SerialPort");
-
-            foreach (ManagementObject queryObj in Sercher.Get())
+            using (ManagementObjectSearcher Sercher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM WIN32_SerialPort"))
+            using (ManagementObjectCollection queryResults = Sercher.Get())
+            foreach (ManagementObject queryObj in queryResults)
             {
                 // Only STMicroelectronics virtual COM ports count as devices. The name "...(COM5)"
                 // is stripped down to "COM5".
@@ -1882,15 +1898,15 @@ namespace BEAM
                 case DeviceManagerState.DeleteContent:
                     if (devicesListBox.SelectedIndex >= 0)
                     {
-                        deviceManager[devicesListBox.SelectedIndex].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
-                        deviceManager[devicesListBox.SelectedIndex].Disconnect();
+                        deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
+                        deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                     }
                     DisableEnableButtonsOnCreateCfgFileTab(true);
                     pbDeleteImage.Value = 0;
                     tbxImageTransfer.AppendText("Device disconnected");
                     break;
                 case DeviceManagerState.Idle:
-                    if (devicesListBox.SelectedIndex >= 0 && deviceManager[devicesListBox.SelectedIndex].CurrentDevice.Name == deviceName)
+                    if (devicesListBox.SelectedIndex >= 0 && ConnectedDevices[devicesListBox.SelectedIndex].Name == deviceName)
                     {
                         DeviceTestsList.Clear();
                         tempTestsList.Clear();
@@ -1921,11 +1937,10 @@ namespace BEAM
 
         private void ConnectionDeviceResponseTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Runs on a timer thread and adds to an ObservableCollection outside the Dispatcher.
-            DevicesThatDontRespond.Add(currentDevice);         
-
+            // Runs on a timer thread, so the list is changed through the Dispatcher.
             System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
+                DevicesThatDontRespond.Add(currentDevice);
                 // Stopping first keeps the auto-reset timer from firing again while the rescan
                 // runs.
                 connectionDeviceResponseTimer.Stop();
@@ -1944,8 +1959,8 @@ namespace BEAM
             System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
                 System.Windows.MessageBox.Show(this,"Device response error. Please restart device");
-                deviceManager[devicesListBox.SelectedIndex].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
-                deviceManager[devicesListBox.SelectedIndex].Disconnect();
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
+                deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                 DisableEnableButtonsOnCreateCfgFileTab(true);
                 pbDeleteImage.Value = 0;
             }));
@@ -1964,10 +1979,13 @@ namespace BEAM
             if (hWndDialog != IntPtr.Zero)
                 PostMessage(hWndDialog, WM_CLOSE, 0, 0);
         }
-        private int NumberOfDeviceinDFUMode()
+        /// <summary>
+        /// Counts the DFU devices listed before listIndex; they have no DeviceManager.
+        /// </summary>
+        private int NumberOfDeviceinDFUMode(int listIndex)
         {
             int count = 0;
-            foreach (var item in ConnectedDevices)
+            foreach (var item in ConnectedDevices.Take(listIndex))
             {
                 if (item.DeviceState == DeviceState.DFU)
                 {
@@ -1983,7 +2001,7 @@ namespace BEAM
         private void proceedDeleteBoundButton_Click(object sender, RoutedEventArgs e)
         {
             deleteBoundConfirmPopUp.Visibility = Visibility.Collapsed;
-            int numberDFUDevice = NumberOfDeviceinDFUMode();
+            int numberDFUDevice = NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex);
             // The overlay and the ClearDevice flag are set only when FWVersionsCheck passes;
             // otherwise ClearDevice() still runs, but without the reconnect handling.
             if (this.deviceManager[devicesListBox.SelectedIndex - numberDFUDevice].FWVersionsCheck())

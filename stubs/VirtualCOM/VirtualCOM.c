@@ -4,10 +4,9 @@
  * brightness, the tests, erase, DFU) and the receiving side of the image transfer protocol, as
  * shared/DEVICE.md describes. It exports only the functions SerialPort.cs calls. One write is one
  * input, answered at once into a queue of packets that ReadPort hands over one at a time.
- * Two replies follow the project's code where the page is open or would loop: after an invalid
- * MAC the menu is printed again (the packet that detaches DeviceManager's idle handler), and
- * 222 restarts the device without keeping that brightness (a read echoes the brightness back,
- * so a kept 222 would restart the device on every read after a bond clear).
+ * One reply follows the project's code where the page would loop: 222 restarts the device
+ * without keeping that brightness (a read echoes the brightness back, so a kept 222 would
+ * restart the device on every read after a bond clear).
  * The test build compiles it with gcc under the name VirtualCOMwin32_rev_1_7.dll.
  */
 #include <ctype.h>
@@ -249,10 +248,8 @@ static void console_input(const char *text)
             reply("New MAC address is %02x:%02x:%02x:%02x:%02x:%02x. Save it? (Y/N)\r\n",
                   mac[0], mac[1], mac[2], new_mac[0], new_mac[1], new_mac[2]);
         } else {
-            /* back to the menu, which is printed again */
             state = MENU;
             reply("Invalid MAC Address\r\n");
-            reply("%s", menu);
         }
         break;
     case MAC_CONFIRM:

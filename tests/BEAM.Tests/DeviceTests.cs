@@ -24,12 +24,13 @@ namespace BEAM.Tests
         private const int PortNumber = 7;
 
         /// <summary>
-        /// Reads the device as a scan does, and waits until the device has answered the last
-        /// brightness echo, so that the next job starts on a quiet port.
+        /// Reads the device as a scan does, with a new manager unless one is given, and waits until
+        /// the device has answered the last brightness echo, so that the next job starts on a quiet
+        /// port.
         /// </summary>
-        private static DeviceManager ReadDevice()
+        private static DeviceManager ReadDevice(DeviceManager manager = null)
         {
-            var manager = new DeviceManager();
+            manager = manager ?? new DeviceManager();
             var loaded = new ManualResetEventSlim();
             var echoed = new ManualResetEventSlim();
             SerialPort.DataReceivedHandler echo = (s, e) => { if (e.Data.StartsWith("Brightness set to")) echoed.Set(); };
@@ -64,7 +65,10 @@ namespace BEAM.Tests
         [Fact]
         public void ReadingADeviceFillsItsModel()
         {
-            DeviceModel device = ReadDevice().CurrentDevice;
+            DeviceManager manager = ReadDevice();
+            manager.Disconnect();
+            // A second read on the same manager reads the brightness again instead of setting it.
+            DeviceModel device = ReadDevice(manager).CurrentDevice;
 
             Assert.Equal("BEAM__03A507 (COM7)", device.Name);
             Assert.Equal("00:80:E1:03:A5:07", device.MAC);
@@ -87,6 +91,8 @@ namespace BEAM.Tests
             manager = ReadDevice();
             Assert.Equal("00:80:E1:12:34:56", manager.CurrentDevice.MAC);
             Assert.Equal("BEAM__123456 (COM7)", manager.CurrentDevice.Name);
+            Assert.Equal("Invalid MAC Address", Result(h => manager.OnMACUpdate += h, () => manager.SetMAC("zz:zz:zz")));
+            // A retry after the refusal is handled once, so it is refused again.
             Assert.Equal("Invalid MAC Address", Result(h => manager.OnMACUpdate += h, () => manager.SetMAC("zz:zz:zz")));
 
             manager = ReadDevice();

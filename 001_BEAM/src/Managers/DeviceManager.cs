@@ -200,9 +200,8 @@ namespace BEAM.Managers
                         case DeviceManagerState.SetMAC:
                             {
                                 data = e.Data.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                                // Assumes at least two lines came back; a shorter reply throws on
-                                // data[1].
-                                if (data[0].Contains("Currently assigned MAC") && data[1].Contains("Enter last 3 MAC"))
+                                // A reply of fewer than two lines is an incorrect response.
+                                if (data.Length > 1 && data[0].Contains("Currently assigned MAC") && data[1].Contains("Enter last 3 MAC"))
                                 {
                                     if (!string.IsNullOrEmpty(MACValueToSet))
                                     {
@@ -250,7 +249,7 @@ namespace BEAM.Managers
                         case DeviceManagerState.SetPSN:
                             {
                                 data = e.Data.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                                if (data[0].Contains("Current Plant Serial Number is") && data[1].Contains("Enter Plant Serial number"))
+                                if (data.Length > 1 && data[0].Contains("Current Plant Serial Number is") && data[1].Contains("Enter Plant Serial number"))
                                 {
                                     _state = DeviceManagerState.Response;
                                     _previousState = DeviceManagerState.SetPSN;
@@ -292,7 +291,7 @@ namespace BEAM.Managers
                         case DeviceManagerState.SetDSN:
                             {
                                 data = e.Data.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                                if (data[0].Contains("Current Device Serial Number is") && data[1].Contains("Enter Device Serial number"))
+                                if (data.Length > 1 && data[0].Contains("Current Device Serial Number is") && data[1].Contains("Enter Device Serial number"))
                                 {
                                     _state = DeviceManagerState.Response;
                                     _previousState = DeviceManagerState.SetDSN;
@@ -380,6 +379,9 @@ namespace BEAM.Managers
                                         brightnessToSet = Convert.ToInt16(String.Join(null, System.Text.RegularExpressions.Regex.Split(data[i], "[^\\d]")));
                                         _currentDevice.Brightness = brightnessToSet;
                                         SendData($"{brightnessToSet.ToString()}\r");
+                                        // Nothing is pending once the value is echoed, so a later
+                                        // read takes the read path again.
+                                        brightnessToSet = -1;
                                     }
                                 }
 
@@ -460,6 +462,7 @@ namespace BEAM.Managers
                                 {
                                     _state = DeviceManagerState.Idle;
                                     OnMACUpdate?.Invoke(error, new EventArgs());
+                                    SerialPort.OnDataReceived -= SerialPort_OnDataReceived;
                                 }
                             }
                             break;
@@ -484,7 +487,7 @@ namespace BEAM.Managers
                                 // brightness step below changes the state again.
                                 _state = DeviceManagerState.Idle;
                                 data = e.Data.Split(new string[] { "\n\r" }, StringSplitOptions.RemoveEmptyEntries);
-                                if (data != null && !string.IsNullOrEmpty(data[0]))
+                                if (data.Length > 0 && !string.IsNullOrEmpty(data[0]))
                                 {
                                     // On firmware at or above the FWVersionsCheck threshold,
                                     // brightness is set to 222 after a clear, following a
