@@ -16,7 +16,7 @@ namespace BEAM.Managers
     public class DeviceManager
     {
         private BEAM.DFU.Helpers.SerialPort _serialPort;
-        private BEAM.Models.DeviceModel _currentDevice;
+        private DeviceModel _currentDevice;
         private bool _deviceConnectionError;
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace BEAM.Managers
         #endregion
         #region Properties
 
-        public BEAM.Models.DeviceModel CurrentDevice
+        public DeviceModel CurrentDevice
         {
             get { return _currentDevice; }
             set { _currentDevice = value; }
@@ -101,7 +101,7 @@ namespace BEAM.Managers
         /// Starts the read sequence: menu, MAC, PSN, DSN, version, brightness. The carriage return
         /// wakes the console so it prints its login prompt or menu.
         /// </summary>
-        public void UpdateDeviceInfo(BEAM.Models.DeviceModel connectedDevice)
+        public void UpdateDeviceInfo(DeviceModel connectedDevice)
         {
             _currentDevice = connectedDevice;
             _state = DeviceManagerState.GetMenu;
@@ -138,7 +138,7 @@ namespace BEAM.Managers
                     {
                         case DeviceManagerState.GetMenu:
                             {
-                                List<BEAM.Models.BEAMMenuItem> items = new List<BEAMMenuItem>();
+                                List<BEAMMenuItem> items = new List<BEAMMenuItem>();
                                 // Menu lines look like "3.Name": the text before the first dot
                                 // becomes the item number, with NUL characters stripped, and the
                                 // text after it becomes the name.
@@ -165,7 +165,7 @@ namespace BEAM.Managers
                                 if (items.Count > 0)
                                 {
                                     _currentDevice.BEAMMenu = items;
-                                    FindEndSelectMenu(DeviceManagerState.GetMAC, "MAC");
+                                    FindAndSelectMenu(DeviceManagerState.GetMAC, "MAC");
                                 }
                                 else
                                 {
@@ -209,7 +209,7 @@ namespace BEAM.Managers
                                         // checks for rejection before it confirms.
                                         _state = DeviceManagerState.InputResult;
                                         _previousState = DeviceManagerState.SetMAC;
-                                        SendData($"{MACValueToSet.ToString()}\r");
+                                        SendData($"{MACValueToSet}\r");
                                         MACValueToSet = string.Empty;
                                     }
                                 }
@@ -224,7 +224,7 @@ namespace BEAM.Managers
 
                         case DeviceManagerState.EnterPSN:
                             {
-                                FindEndSelectMenu(DeviceManagerState.GetPSN, "PSN");
+                                FindAndSelectMenu(DeviceManagerState.GetPSN, "PSN");
                             }
                             break;
 
@@ -253,7 +253,7 @@ namespace BEAM.Managers
                                 {
                                     _state = DeviceManagerState.Response;
                                     _previousState = DeviceManagerState.SetPSN;
-                                    SendData($"{PSNValueToSet.ToString()}\r");
+                                    SendData($"{PSNValueToSet}\r");
                                     PSNValueToSet = string.Empty;
                                 }
                                 else
@@ -267,7 +267,7 @@ namespace BEAM.Managers
 
                         case DeviceManagerState.EnterDSN:
                             {
-                                FindEndSelectMenu(DeviceManagerState.GetDSN, "DSN");
+                                FindAndSelectMenu(DeviceManagerState.GetDSN, "DSN");
                             }
                             break;
 
@@ -295,7 +295,7 @@ namespace BEAM.Managers
                                 {
                                     _state = DeviceManagerState.Response;
                                     _previousState = DeviceManagerState.SetDSN;
-                                    SendData($"{DSNValueToSet.ToString()}\r");
+                                    SendData($"{DSNValueToSet}\r");
                                     DSNValueToSet = string.Empty;
                                 }
                                 else
@@ -309,7 +309,7 @@ namespace BEAM.Managers
 
                         case DeviceManagerState.EnterSoftwareVersion:
                             {
-                                FindEndSelectMenu(DeviceManagerState.GetSoftwareVersion, "Version");
+                                FindAndSelectMenu(DeviceManagerState.GetSoftwareVersion, "Version");
                             }
                             break;
 
@@ -356,11 +356,11 @@ namespace BEAM.Managers
                             {
                                 if (brightnessToSet == -1)
                                 {
-                                    FindEndSelectMenu(DeviceManagerState.GetBrightness, "Set Brightness");
+                                    FindAndSelectMenu(DeviceManagerState.GetBrightness, "Set Brightness");
                                 }
                                 else
                                 {
-                                    FindEndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
+                                    FindAndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
                                 }
                             }
                             break;
@@ -376,9 +376,9 @@ namespace BEAM.Managers
                                         // Keeps only the digits of the line, so "Current
                                         // Brightness: 180" gives 180. The value is sent back
                                         // unchanged to leave the prompt.
-                                        brightnessToSet = Convert.ToInt16(String.Join(null, System.Text.RegularExpressions.Regex.Split(data[i], "[^\\d]")));
+                                        brightnessToSet = Convert.ToInt16(String.Join(null, Regex.Split(data[i], "[^\\d]")));
                                         _currentDevice.Brightness = brightnessToSet;
-                                        SendData($"{brightnessToSet.ToString()}\r");
+                                        SendData($"{brightnessToSet}\r");
                                         // Nothing is pending once the value is echoed, so a later
                                         // read takes the read path again.
                                         brightnessToSet = -1;
@@ -401,7 +401,7 @@ namespace BEAM.Managers
                                 {
                                     if (brightnessToSet != -1)
                                     {
-                                        SendData($"{brightnessToSet.ToString()}\r");
+                                        SendData($"{brightnessToSet}\r");
                                         // Resets to -1 so the next EnterBrightness reads instead
                                         // of writing.
                                         brightnessToSet = -1;
@@ -437,21 +437,19 @@ namespace BEAM.Managers
                             break;
                         case DeviceManagerState.InputResult:
                             {
-                                bool valid = false;
+                                bool rejected = false;
                                 string error = "Invalid MAC Address";
                                 data = e.Data.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                                 for (int i = 0; i < data.Count(); i++)
                                 {
-                                    // Despite its name, "valid" is true when the device rejected
-                                    // the MAC.
                                     if (data[i].Contains(error))
                                     {
-                                        valid = true;
+                                        rejected = true;
                                         break;
                                     }
                                 }
 
-                                if (!valid)
+                                if (!rejected)
                                 {
                                     _state = DeviceManagerState.Response;
                                     // Confirms the new MAC with "Y"; the device's answer is then
@@ -496,7 +494,7 @@ namespace BEAM.Managers
                                     {
                                         brightnessToSet = 222;
                                         Thread.Sleep(1000);
-                                        FindEndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
+                                        FindAndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
                                     }
                                     else
                                     {
@@ -583,7 +581,7 @@ namespace BEAM.Managers
 
             if (consoleOutput.Contains("BEAM"))
             {
-                string passwordToSet = String.Join(null, System.Text.RegularExpressions.Regex.Split(consoleOutput, "[^\\d]"));
+                string passwordToSet = String.Join(null, Regex.Split(consoleOutput, "[^\\d]"));
                 SendData($"PASSWORD_PREFIX_{passwordToSet}\r");
             }
 
@@ -637,7 +635,7 @@ namespace BEAM.Managers
         /// name contains menuName, the exchange is abandoned and the failure goes to
         /// _previousState's listener.
         /// </summary>
-        private void FindEndSelectMenu(DeviceManagerState state, string menuName)
+        private void FindAndSelectMenu(DeviceManagerState state, string menuName)
         {
             _state = state;
 
@@ -705,25 +703,25 @@ namespace BEAM.Managers
         {
             SerialPort.OnDataReceived += SerialPort_OnDataReceived;
             this.MACValueToSet = MACValue;
-            FindEndSelectMenu(DeviceManagerState.SetMAC, "Enter MAC Address");
+            FindAndSelectMenu(DeviceManagerState.SetMAC, "Enter MAC Address");
         }
         public void SetPSN(string PSNValue)
         {
             SerialPort.OnDataReceived += SerialPort_OnDataReceived;
             this.PSNValueToSet = PSNValue;
-            FindEndSelectMenu(DeviceManagerState.SetPSN, "PSN");
+            FindAndSelectMenu(DeviceManagerState.SetPSN, "PSN");
         }
         public void SetDSN(string DSNValue)
         {
             SerialPort.OnDataReceived += SerialPort_OnDataReceived;
             this.DSNValueToSet = DSNValue;
-            FindEndSelectMenu(DeviceManagerState.SetDSN, "DSN");
+            FindAndSelectMenu(DeviceManagerState.SetDSN, "DSN");
         }
         public void SetBrightness(int brightness)
         {
             SerialPort.OnDataReceived += SerialPort_OnDataReceived;
             this.brightnessToSet = brightness;
-            FindEndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
+            FindAndSelectMenu(DeviceManagerState.SetBrightness, "Set Brightness");
         }
         /// <summary>
         /// Sends the DFU command and disconnects after 500 ms; no reply is processed.
