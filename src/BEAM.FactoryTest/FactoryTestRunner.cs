@@ -32,13 +32,12 @@ namespace BEAM.FactoryTest
 
         private void _serialPort_OnDataReceived(object sender, DataReceivedArgs e)
         {
-            string data = e.Data as string;
-            int intData;
-            bool result = Int32.TryParse(data, out intData);
+            string data = e.Data;
+            bool isNumber = Int32.TryParse(data, out _);
 
             // Only text without line breaks, prompts or a bare number is passed on; a whole-number
             // echo such as "3" is dropped.
-            if (!data.Contains("\r\n") && !data.Contains(">") && !result)
+            if (!data.Contains("\r\n") && !data.Contains(">") && !isNumber)
             {
                 // Runs on the serial port's receive thread, so handlers must marshal to the UI
                 // themselves.

@@ -69,10 +69,10 @@ namespace BEAM.DFU.Helpers
         {
             // A nonzero result means the native library already holds a port open. Recording it
             // first makes CloseSerialPort close that port before the new one is opened.
-            int currentopenPort = GetOpenedPort();
-            if (currentopenPort != 0)
+            int currentOpenPort = GetOpenedPort();
+            if (currentOpenPort != 0)
             {
-                portNumber = currentopenPort;
+                portNumber = currentOpenPort;
                 CloseSerialPort();
             }
             OpenPort(portNumberInput);
@@ -163,27 +163,27 @@ namespace BEAM.DFU.Helpers
                 {
                     dataToReceive[i] = 0;
                 }
-                uint receiveLenth = 0;
+                uint receiveLength = 0;
                 // ReadPort reports the received byte count, and only that many bytes of the
                 // 1024-byte buffer are decoded.
-                ReadPort(dataToReceive, ref receiveLenth);
+                ReadPort(dataToReceive, ref receiveLength);
 
-                string data = System.Text.Encoding.Default.GetString(dataToReceive, 0, (int)receiveLenth);
+                string data = Encoding.Default.GetString(dataToReceive, 0, (int)receiveLength);
                 // Replies are filtered by mode: outside image transfer only replies longer than 10
                 // characters are raised, and during image transfer only replies of exactly 3
                 // characters. Any other read is already consumed from the port and is dropped.
                 if (!isImageTransfer && !string.IsNullOrEmpty(data) && data.Length > 10)
                 {
-                    ReciveData(data); 
+                    ReceiveData(data); 
                 }
                 else if(isImageTransfer && data.Length == 3)
                 {
-                    ReciveData(data);
+                    ReceiveData(data);
                 }
             }
         }
 
-        private void ReciveData(string data)
+        private void ReceiveData(string data)
         {
             // The timer has no synchronizing object, so handlers run on a thread-pool thread.
             OnDataReceived?.Invoke(this, new DataReceivedArgs(data));
