@@ -44,7 +44,6 @@ namespace BEAM
         private BackgroundWorker bgwDriveDetector;
         private Timer deleteImagesResponseTimer;
         private Timer connectionDeviceResponseTimer;
-        private string port;
         private EventHandler DeviceDetectHandler;
         #endregion
 
@@ -65,7 +64,7 @@ namespace BEAM
                 dlg.Title = "Select DFU file";
                 dlg.Filter = "DFU files|*.dfu|All files|*.*";
                 startStopDeviceTestPage.testResultEvent += StartStopDeviceTestPage_testResultEvent;
-                InitializeUSBPlagUnplagEvents();
+                InitializeUSBPlugUnplugEvents();
             }
             catch (Exception ex)
             {
@@ -146,18 +145,18 @@ namespace BEAM
                 pbProgress.Value = (int)e.Percentage;
 
                 double overallProgress = 0;
-                double sumOfAllProgres = 0;
+                double sumOfAllProgress = 0;
                 // Every device before e.Index is counted as finished (100) and the current one
                 // adds its own percentage. Example: 3 updates, index 1 at 40% gives (100 + 40) / 3
                 // = 46.7.
                 for (int i = 0; i <= e.Index; i++)
                 {
                     if (i == e.Index)
-                        sumOfAllProgres += pbProgress.Value;
+                        sumOfAllProgress += pbProgress.Value;
                     else
-                        sumOfAllProgres += 100;
+                        sumOfAllProgress += 100;
                 }
-                overallProgress = sumOfAllProgres / firmwareUpdates.Count;
+                overallProgress = sumOfAllProgress / firmwareUpdates.Count;
 
                 if (pbProgress.Value == 100)
                 {
@@ -178,7 +177,7 @@ namespace BEAM
                         }
                     }
 
-                    ulong newIndex = 0;
+                    int newIndex = 0;
 
                     // Updates run one device at a time: each finished device starts the next one
                     // in the list on its separator message, and only the next one gets the
@@ -186,12 +185,12 @@ namespace BEAM
                     if (firmwareUpdates.Count > 1 && e.Message == "____________________")
                     {
 
-                        newIndex = (ulong)e.Index + 1;
-                        if (newIndex < (ulong)firmwareUpdates.Count)
+                        newIndex = e.Index + 1;
+                        if (newIndex < firmwareUpdates.Count)
                         {
-                            firmwareUpdates[(int)newIndex].OnFirmwareUpdateProgress += FirmwareUpdateProgressHandler;
+                            firmwareUpdates[newIndex].OnFirmwareUpdateProgress += FirmwareUpdateProgressHandler;
                             DoingDFUUpdates = true;
-                            firmwareUpdates[(int)newIndex].UpdateFirmware(dlg.FileName, false, (int)newIndex);
+                            firmwareUpdates[newIndex].UpdateFirmware(dlg.FileName, false, newIndex);
                         }
                     }
                 }
@@ -239,18 +238,18 @@ namespace BEAM
                     pbOveralProgress.Value = 0;
                     pbProgress.Value = 0;
                     System.Threading.Thread.Sleep(3000);
-                    var majorMinorVerison = "Unknown";
+                    var majorMinorVersion = "Unknown";
                     if(deviceManager.Count > 0)
                     {
                         // The version string is cut at the first '-' to drop the build number,
                         // then from one character before the first '.' onward. Example: "v1.2-345"
                         // gives "1.2". This throws if there is no '-' or '.', and the catch below
                         // then reports it as an update failure.
-                        var swVersionWitoutBuildNmb = this.deviceManager[0].CurrentDevice.SoftwareVersion.Substring(0, this.deviceManager[0].CurrentDevice.SoftwareVersion.IndexOf("-"));
-                        majorMinorVerison = swVersionWitoutBuildNmb.Substring(swVersionWitoutBuildNmb.IndexOf(".") - 1);
+                        var swVersionWithoutBuildNumber = this.deviceManager[0].CurrentDevice.SoftwareVersion.Substring(0, this.deviceManager[0].CurrentDevice.SoftwareVersion.IndexOf("-"));
+                        majorMinorVersion = swVersionWithoutBuildNumber.Substring(swVersionWithoutBuildNumber.IndexOf(".") - 1);
                     }
                     
-                    System.Windows.MessageBox.Show(this,"Firmware Upgrade Complete. Version " + majorMinorVerison + ". You may disconnect your BEAM device now.", "Firmware Upgrade Complete");
+                    System.Windows.MessageBox.Show(this,"Firmware Upgrade Complete. Version " + majorMinorVersion + ". You may disconnect your BEAM device now.", "Firmware Upgrade Complete");
                 }
             }
             catch (Exception ex)
@@ -278,7 +277,7 @@ namespace BEAM
 
                 pbProgress.Foreground = new SolidColorBrush(Color.FromRgb(0x01, 0xD3, 0x28));
                 ((tcDevicesOutput.Items[i] as TabItem).Content as RichTextBox).SelectAll();
-                ((tcDevicesOutput.Items[i] as TabItem).Content as RichTextBox).Selection.Text = string.Format("\r\n");
+                ((tcDevicesOutput.Items[i] as TabItem).Content as RichTextBox).Selection.Text = "\r\n";
             }
 
             if (ConnectedDevices.Count != 0)
@@ -536,17 +535,17 @@ namespace BEAM
         {
             if (CheckIfImagesIsUploaded())
             {
-                SaveFileDialog openFile = new SaveFileDialog();
-                // The selected interval is read before the dialog opens; with no selection, ss is
-                // null and ItemValue throws.
-                var ss = (SlideShowIntervalModel)slideShowIntervalCmbBx.SelectedItem;
-                openFile.Filter = "CFG Files (*.cfg)|*.cfg";
+                SaveFileDialog saveFile = new SaveFileDialog();
+                // The selected interval is read before the dialog opens; with no selection,
+                // slideShowInterval is null and ItemValue throws.
+                var slideShowInterval = (SlideShowIntervalModel)slideShowIntervalCmbBx.SelectedItem;
+                saveFile.Filter = "CFG Files (*.cfg)|*.cfg";
 
-                bool? showDialog = openFile.ShowDialog();
+                bool? showDialog = saveFile.ShowDialog();
 
                 if (showDialog == true)
                 {
-                    CFGFileManager.CreateAndSaveCFGFile(openFile.FileName, LoadedImagesList, slideShowIDTbx.Text,ss.ItemValue);
+                    CFGFileManager.CreateAndSaveCFGFile(saveFile.FileName, LoadedImagesList, slideShowIDTbx.Text,slideShowInterval.ItemValue);
                 }
             }
             else
@@ -635,8 +634,8 @@ namespace BEAM
             {
                 // Page events from the previously shown test are detached first so that two tests
                 // never report to the same list.
-                startStopDeviceTestPage.UnsunscribeFactoryTestRunner();//unsunscribe page events
-                enterMACAddressPage.UnsunscribeFactoryTestRunner();
+                startStopDeviceTestPage.UnsubscribeFactoryTestRunner();
+                enterMACAddressPage.UnsubscribeFactoryTestRunner();
                 if (testPagesFrame.Visibility == Visibility.Collapsed)
                 {
                     testPagesFrame.Visibility = Visibility.Visible;
@@ -837,27 +836,25 @@ namespace BEAM
 
         /// <summary>
         /// Takes the last word of a name like "BEAM (COM5)" and strips its first and last
-        /// characters, giving "COM5". This also overwrites the port field as a side effect.
+        /// characters, giving "COM5".
         /// </summary>
         private string GetDeviceName(string fullName)
         {
-            string deviceName = string.Empty;
             string[] words = fullName.Split(' ');
-            port = words[words.Length - 1];
+            string port = words[words.Length - 1];
             port = port.Remove(0, 1);
-            deviceName = port.Remove(port.Length - 1, 1);
-            return deviceName;
+            return port.Remove(port.Length - 1, 1);
         }
 
         private void transferImageSetButton_Click(object sender, RoutedEventArgs e)
         {
             tbxImageTransfer.Document.Blocks.Clear();
 
-            string zone = slideShowIDTbx.Text;
+            string slideShowID = slideShowIDTbx.Text;
             var uploadInterval = (SlideShowIntervalModel)slideShowIntervalCmbBx.SelectedItem;
-            if(string.IsNullOrEmpty(zone))
+            if(string.IsNullOrEmpty(slideShowID))
             {
-                zone = "0";
+                slideShowID = "0";
             }
             if (CheckIfImagesIsUploaded())
             {
@@ -881,7 +878,7 @@ namespace BEAM
                             deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].SerialPort,
                             deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].CurrentDevice.PortNumber,
                             GetTypeOfContentLoading(),
-                            Convert.ToUInt64(zone),
+                            Convert.ToUInt64(slideShowID),
                             uploadInterval.ItemValue
                             );
                     }
@@ -900,7 +897,7 @@ namespace BEAM
                         deviceManager[0].SerialPort,
                         deviceManager[0].CurrentDevice.PortNumber,
                         GetTypeOfContentLoading(),
-                        Convert.ToUInt64(zone),
+                        Convert.ToUInt64(slideShowID),
                         uploadInterval.ItemValue
                         );
                 }
@@ -948,7 +945,7 @@ namespace BEAM
         {
             DeviceTestsList.Clear();
             tempTestsList.Clear();
-            startStopDeviceTestPage.UnsunscribeFactoryTestRunner();
+            startStopDeviceTestPage.UnsubscribeFactoryTestRunner();
             testPagesFrame.Visibility = Visibility.Collapsed;
             
             try
@@ -1140,12 +1137,12 @@ namespace BEAM
                             // The slot number is the second token. Slot 127 marks the end of
                             // erasing, and the bar shows slot minus 15, which fits its maximum of
                             // 112 (127 - 15).
-                            int eleteImage = Convert.ToInt32(data[1]);
-                            pbDeleteImage.Value = eleteImage - 15;
+                            int slotNumber = Convert.ToInt32(data[1]);
+                            pbDeleteImage.Value = slotNumber - 15;
 
-                            if (eleteImage == 127)
+                            if (slotNumber == 127)
                             {
-                                outputMessage += @"" + "\rErase completed\n";
+                                outputMessage += "\rErase completed\n";
                                 deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
                                 deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                                 DisableEnableButtonsOnCreateCfgFileTab(true);
@@ -1161,12 +1158,12 @@ namespace BEAM
                             outputMessage = message + "\r";
                             string[] data = message.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                             // In "Erasing" lines the slot number is the third token.
-                            int eraseImage = Convert.ToInt32(data[2]);
-                            pbDeleteImage.Value = eraseImage - 15;
+                            int slotNumber = Convert.ToInt32(data[2]);
+                            pbDeleteImage.Value = slotNumber - 15;
 
-                            if (eraseImage == 127)
+                            if (slotNumber == 127)
                             {
-                                outputMessage += @"" + "\rErase completed";
+                                outputMessage += "\rErase completed";
                                 deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].DeleteStatusUpdateHandler -= OnDeleteStatusUpdateHandler;
                                 deviceManager[devicesListBox.SelectedIndex - NumberOfDeviceinDFUMode(devicesListBox.SelectedIndex)].Disconnect();
                                 DisableEnableButtonsOnCreateCfgFileTab(true);
@@ -1317,29 +1314,29 @@ namespace BEAM
                 return;
             }
 
-            string tempString = sender as string;
+            string resultText = sender as string;
             // An empty string from the manager means success; any other text is an error to show.
             // A null sender counts as an error and shows an empty box.
-            if (tempString != string.Empty)
+            if (resultText != string.Empty)
             {
-                MessageBox.Show(tempString);
+                MessageBox.Show(resultText);
             }
             else
             {
-                string ssaMac = ConnectedDevices[devicesListBox.SelectedIndex].MAC;
+                string deviceMAC = ConnectedDevices[devicesListBox.SelectedIndex].MAC;
                 // The last 8 characters ("xx:xx:xx") of the current MAC are replaced with the new
                 // ones, keeping the first part. MAC must be at least 8 characters long.
-                ssaMac = ssaMac.Remove(ssaMac.Length - 8, 8);
+                deviceMAC = deviceMAC.Remove(deviceMAC.Length - 8, 8);
 
                 string newMAC = txtBxMACValue.Text.Insert(2, ":");
                 newMAC = newMAC.Insert(5, ":");
-                ssaMac = ssaMac.Insert(ssaMac.Length, newMAC);
+                deviceMAC = deviceMAC.Insert(deviceMAC.Length, newMAC);
 
-                ConnectedDevices[devicesListBox.SelectedIndex].MAC = ssaMac;
-                lblMACAddress.Text = ssaMac;
+                ConnectedDevices[devicesListBox.SelectedIndex].MAC = deviceMAC;
+                lblMACAddress.Text = deviceMAC;
                 // The list name is rebuilt from the MAC minus its first 9 characters, without
                 // colons. Example: "AA:BB:CC:11:22:33" gives "BEAM__112233 (COM5)".
-                ConnectedDevices[devicesListBox.SelectedIndex].Name = (("BEAM__" + ssaMac.Remove(0, 9).Replace(":", string.Empty)) + " (" + ConnectedDevices[devicesListBox.SelectedIndex].PortName + ")");
+                ConnectedDevices[devicesListBox.SelectedIndex].Name = (("BEAM__" + deviceMAC.Remove(0, 9).Replace(":", string.Empty)) + " (" + ConnectedDevices[devicesListBox.SelectedIndex].PortName + ")");
             }
             DisableEnableButtonsOnDeviceInfoTab(true);
             txtBxMACValue.Text = "9";
@@ -1380,10 +1377,10 @@ namespace BEAM
                 return;
             }
 
-            string tempString = sender as string;
-            if (tempString != string.Empty)
+            string resultText = sender as string;
+            if (resultText != string.Empty)
             {
-                MessageBox.Show(tempString);
+                MessageBox.Show(resultText);
             }
             else
             {
@@ -1427,10 +1424,10 @@ namespace BEAM
                 return;
             }
 
-            string tempString = sender as string;
-            if (tempString != string.Empty)
+            string resultText = sender as string;
+            if (resultText != string.Empty)
             {
-                MessageBox.Show(tempString);
+                MessageBox.Show(resultText);
             }
             else
             {
@@ -1465,10 +1462,10 @@ namespace BEAM
                 return;
             }
 
-            string tempString = sender as string;
-            if (tempString != string.Empty)
+            string resultText = sender as string;
+            if (resultText != string.Empty)
             {
-                MessageBox.Show(tempString);
+                MessageBox.Show(resultText);
             }
             processingBorder.Visibility = Visibility.Collapsed;
             processingLbl.Content = "Connecting...";
@@ -1498,8 +1495,8 @@ namespace BEAM
 
         private bool CheckIfImagesIsUploaded()
         {
-            var zone = slideShowIDTbx.Text;
-            if (string.IsNullOrEmpty(zone) && SlideShowRadioButton.IsChecked == true)
+            var slideShowID = slideShowIDTbx.Text;
+            if (string.IsNullOrEmpty(slideShowID) && SlideShowRadioButton.IsChecked == true)
             {
                 return false;
             }
@@ -1509,7 +1506,7 @@ namespace BEAM
                 {
                     // Every image needs a path and a non-zero ID. In slide show mode the show ID
                     // must also be non-zero, and a non-numeric ID throws here.
-                    if (LoadedImagesList[i].Path == string.Empty || LoadedImagesList[i].ID == 0 || (SlideShowRadioButton.IsChecked == true && Convert.ToUInt64(zone) == 0))
+                    if (LoadedImagesList[i].Path == string.Empty || LoadedImagesList[i].ID == 0 || (SlideShowRadioButton.IsChecked == true && Convert.ToUInt64(slideShowID) == 0))
                     {
                         return false;
                     }
@@ -1607,7 +1604,7 @@ namespace BEAM
             slideShowIntervalCmbBx.SelectedValue = 5;
         }
 
-        private void InitializeUSBPlagUnplagEvents()
+        private void InitializeUSBPlugUnplugEvents()
         {
             bgwDriveDetector = new BackgroundWorker();
             bgwDriveDetector.DoWork += BgwDriveDetector_DoWork;
@@ -1700,15 +1697,15 @@ namespace BEAM
                             {
                                 System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                                 {
-                                    var deviceManag = deviceManager.Where(a => a.CurrentDevice.PortName == ConnectedDevices[i].PortName).FirstOrDefault();
+                                    var removedDeviceManager = deviceManager.Where(a => a.CurrentDevice.PortName == ConnectedDevices[i].PortName).FirstOrDefault();
 
                                     // Assumes a selected device exists; with SelectedIndex -1 the
                                     // indexer throws and the outer catch shows the message.
-                                    if (deviceManag.CurrentDevice.Name == ConnectedDevices[devicesListBox.SelectedIndex].Name)
+                                    if (removedDeviceManager.CurrentDevice.Name == ConnectedDevices[devicesListBox.SelectedIndex].Name)
                                     {
                                         DefaultValuesForDeviceInfoTab();
                                     }
-                                    HandlingAppStateIfDisconectDevice(deviceManag.DeviceState, deviceManag.CurrentDevice.Name);
+                                    HandlingAppStateIfDisconnectDevice(removedDeviceManager.DeviceState, removedDeviceManager.CurrentDevice.Name);
                                     if (ConnectedDevices.Count > 0)
                                     {
                                         RemoveUpdateDeviceTab(ConnectedDevices[i].PortName);
@@ -1724,8 +1721,8 @@ namespace BEAM
                                             connectionDeviceResponseTimer.Stop();
                                         }
                                     }
-                                    deviceManag.Disconnect();
-                                    deviceManager.Remove(deviceManag);
+                                    removedDeviceManager.Disconnect();
+                                    deviceManager.Remove(removedDeviceManager);
                                 }));
                                 // The removal shifts the next device into this place.
                                 i--;
@@ -1822,10 +1819,10 @@ namespace BEAM
                     System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                     {
                         DeviceModel deviceModel = ConnectedDevices.Where(a => a.PortName == comPortName).FirstOrDefault();
-                        DeviceModel deviceModel1 = DevicesThatDontRespond.Where(a => a.PortName == comPortName).FirstOrDefault();
+                        DeviceModel unresponsiveDeviceModel = DevicesThatDontRespond.Where(a => a.PortName == comPortName).FirstOrDefault();
                         // Only ports that are neither tracked nor blacklisted as unresponsive get a
                         // new manager.
-                        if (deviceModel == null && deviceModel1 == null)
+                        if (deviceModel == null && unresponsiveDeviceModel == null)
                         {
                             currentDevice = tmpModel;
                             deviceMng = new DeviceManager { CurrentDevice = tmpModel };
@@ -1863,8 +1860,8 @@ namespace BEAM
         {
             List<string> portNameList = new List<string>();
 
-            using (ManagementObjectSearcher Sercher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM WIN32_SerialPort"))
-            using (ManagementObjectCollection queryResults = Sercher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM WIN32_SerialPort"))
+            using (ManagementObjectCollection queryResults = searcher.Get())
             foreach (ManagementObject queryObj in queryResults)
             {
                 // Only STMicroelectronics virtual COM ports count as devices. The name "...(COM5)"
@@ -1874,7 +1871,6 @@ namespace BEAM
                     var deviceName = queryObj["Name"].ToString();
                     deviceName = deviceName.Replace("STMicroelectronics Virtual COM Port", string.Empty).Replace("(", string.Empty).Replace(")", string.Empty).Replace(" ", string.Empty);
                     portNameList.Add(deviceName);
-                    continue;
                 }
             }
             return portNameList;
@@ -1891,7 +1887,7 @@ namespace BEAM
             }
         }
 
-        private void HandlingAppStateIfDisconectDevice(DeviceManagerState deviceState, string deviceName)
+        private void HandlingAppStateIfDisconnectDevice(DeviceManagerState deviceState, string deviceName)
         {
             switch (deviceState)
             {
@@ -1931,7 +1927,7 @@ namespace BEAM
         {
             // A device gets 20 s to return its info before it is marked as not responding.
             connectionDeviceResponseTimer = new Timer(20000);
-            connectionDeviceResponseTimer.Elapsed += ConnectionDeviceResponseTimer_Elapsed; ;
+            connectionDeviceResponseTimer.Elapsed += ConnectionDeviceResponseTimer_Elapsed;
             connectionDeviceResponseTimer.AutoReset = true;
         }
 

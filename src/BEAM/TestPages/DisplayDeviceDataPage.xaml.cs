@@ -48,11 +48,11 @@ namespace BEAM.TestPages
 			// Strips every hyphen, then breaks the line before the first "B", e.g. "12-34B56"
 			// becomes "1234\nB56".
 			var newMessage = e.Message.Replace("-", string.Empty);		
-			int hyphenIndex = newMessage.IndexOf("B");			
+			int nameIndex = newMessage.IndexOf("B");			
 			// A "B" at index 0, or no "B", leaves the label unchanged.
-			if (hyphenIndex > 0)
+			if (nameIndex > 0)
 			{
-				deviceData.Content = newMessage.Insert(hyphenIndex, "\n");
+				deviceData.Content = newMessage.Insert(nameIndex, "\n");
 			}						
 			// Only detaches this page after a failure; the run itself is not stopped here.
 			if (e.Failed)
@@ -71,7 +71,7 @@ namespace BEAM.TestPages
             factoryTestRunner.OnTestProgress += FactoryTestRunner_OnTestProgress;
             factoryTestRunner.RunTest(testModel, currentSerialPort, _portNumber);     
         }       
-        public void UnsunscribeFactoryTestRunner()
+        public void UnsubscribeFactoryTestRunner()
         {
             // Stop the run before detaching so no final progress reaches a half-unsubscribed page.
             factoryTestRunner.StopTest();

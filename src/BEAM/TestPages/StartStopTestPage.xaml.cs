@@ -51,8 +51,8 @@ namespace BEAM.TestPages
 
 			currentSerialPort = serialPort;
 			testModel = model;
-			// Indices 5 and 6 show the pressed state label instead of the text output; the checks
-			// at 244 and 271 must stay in step with this one.
+			// Indices 5 and 6 show the pressed state label instead of the text output; the checks in
+			// FactoryTestRunner_OnTestProgress and stopTestButtonClick must stay in step with this one.
 			if (testModel.Index == 5 || testModel.Index == 6)
 			{
 				activateButtonState();								
@@ -128,7 +128,7 @@ namespace BEAM.TestPages
 			stopTestButton.IsEnabled = false;
 		}
 		
-		public void UnsunscribeFactoryTestRunner()
+		public void UnsubscribeFactoryTestRunner()
 		{
 			stopTest();
 			// Clears the output so the next test starts empty.
